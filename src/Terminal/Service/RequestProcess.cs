@@ -56,6 +56,7 @@ namespace Terminal.Service
                 Dictionary<string, object> retData = null;
                 if (ipcData.sFunc == "采集器报告空闲")
                 {
+                    SpyStore.Instance.IpcObjs[key].lastCallTime = DateTime.Now;
                     if (SpyStore.Instance.TaskData == null)
                     {
                         var id = ConfigManager.Read("SpyLastRun")??"";

@@ -328,8 +328,8 @@ namespace Terminal.Service
                 if (ProcessUtils.Exists(target.StartSpyPath))
                     ProcessUtils.KillProcess(target.StartSpyPath, true);
 
-                SpyStart(cType);
                 TaskType = cType;
+                SpyStart(cType);
             }
             catch (Exception ex)
             {
