@@ -38,35 +38,41 @@ namespace Tests
 
             var tcp = new TcpListener(IPAddress.Loopback, int.Parse(ConfigManager.Read("ServerPort")));
             tcp.Start();
-            Loop(() =>
+            Background(() =>
             {
-                var stream = tcp.AcceptTcpClient().GetStream();
-                toTerminal = new StreamWriter(stream) { AutoFlush = true };
-                var reader = new StreamReader(stream);
-                Loop(() =>
+                while (true)
                 {
-                    string line;
-                    while ((line = reader.ReadLine()) != null)
-                        lock (Lines) Lines.Add(JsonUtils.FromJSON<IPCTransObj>(line));
-                }, once: true);
+                    var stream = tcp.AcceptTcpClient().GetStream();
+                    toTerminal = new StreamWriter(stream) { AutoFlush = true };
+                    var reader = new StreamReader(stream);
+                    Background(() =>
+                    {
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
+                            lock (Lines) Lines.Add(JsonUtils.FromJSON<IPCTransObj>(line));
+                    });
+                }
             });
             var http = new HttpListener();
             http.Prefixes.Add(new Uri(InterfaceAnalysis.INTFs[0].Url).GetLeftPart(UriPartial.Authority) + "/");
             http.Start();
-            Loop(() =>
+            Background(() =>
             {
-                var ctx = http.GetContext();
-                lock (Requests) Requests.Add(new[] { ctx.Request.Url.ToString(), ctx.Request.ContentType, new StreamReader(ctx.Request.InputStream).ReadToEnd() });
-                var answer = Encoding.UTF8.GetBytes(ctx.Request.HttpMethod == "GET" ? NextTask : "{}");
-                ctx.Response.OutputStream.Write(answer, 0, answer.Length);
-                ctx.Response.Close();
+                while (true)
+                {
+                    var ctx = http.GetContext();
+                    lock (Requests) Requests.Add(new[] { ctx.Request.Url.ToString(), ctx.Request.ContentType, new StreamReader(ctx.Request.InputStream).ReadToEnd() });
+                    var answer = Encoding.UTF8.GetBytes(ctx.Request.HttpMethod == "GET" ? NextTask : "{}");
+                    ctx.Response.OutputStream.Write(answer, 0, answer.Length);
+                    ctx.Response.Close();
+                }
             });
 
             SpyStore.Instance.Register();
             RequestProcess.Start();
         }
 
-        static void Loop(Action body, bool once = false) => new Thread(() => { do body(); while (!once); }) { IsBackground = true }.Start();
+        static void Background(Action body) => new Thread(() => body()) { IsBackground = true }.Start();
 
         public static void Until(Func<bool> done, int seconds = 25)
         {
