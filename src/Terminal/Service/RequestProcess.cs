@@ -149,7 +149,7 @@ namespace Terminal.Service
                         string result = NetUtils.PostMultipartFormDataAsync(InterfaceAnalysis.INTFs.Where(a => a.Name == "上传任务失败作废的错误信息").FirstOrDefault().Url, null, parm, fileDynamic);
                     }
                     catch (Exception ex) {
-
+                        Console.WriteLine("上传任务失败作废的错误信息{0}", ex.ToString());
                     }
                     return;
                 }

@@ -1,5 +1,6 @@
 using CommonUtils.Common;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -51,7 +52,7 @@ namespace Terminal.Service
         /// <summary>
         /// 最近一次启动采集器的时间,可知道采集器上一次工作的时间
         /// </summary>
-        public Dictionary<string,SpyTimes> IpcObjs;
+        public ConcurrentDictionary<string,SpyTimes> IpcObjs;
        /// <summary>
        /// 采集的数据 { "cType", cType }, { "taskData",data}
        /// </summary>
@@ -173,7 +174,7 @@ namespace Terminal.Service
         public void Register()
         {
             //创建采集器监控对象 这样终端才能正常操作业务
-            IpcObjs = new Dictionary<string, SpyTimes>() ;
+            IpcObjs = new ConcurrentDictionary<string, SpyTimes>() ;
             _IPCServer = new IPCServer(channelName);
             _IPCServer.Register();
             Task.Run(new Action(MonitorSpy));
@@ -217,7 +218,7 @@ namespace Terminal.Service
                 var obj = _IPCServer.GetObject<IPCServerObj>(key);
                 obj.spyKey = key;
                 if (!IpcObjs.ContainsKey(key))
-                    IpcObjs.Add(key, new SpyTimes());
+                    IpcObjs.TryAdd(key, new SpyTimes());
                 else
                     IpcObjs[key] = new SpyTimes();
 
@@ -267,7 +268,7 @@ namespace Terminal.Service
                 if (spyinfo == null||!IpcObjs.ContainsKey(key))
                     return;
                 
-                IpcObjs.Remove(key);
+                IpcObjs.TryRemove(key, out _);
                 if (ProcessUtils.Exists(spyinfo.StartSpyPath))
                     ProcessUtils.KillProcess(spyinfo.StartSpyPath, true);
             }
