@@ -59,7 +59,7 @@ namespace Terminal.Service
                     SpyStore.Instance.IpcObjs[key].lastCallTime = DateTime.Now;
                     if (SpyStore.Instance.TaskData == null)
                     {
-                        var id = ConfigManager.Read("SpyLastRun")??"";
+                        var id = ConfigManager.Read(SpyStore.LastRun_ConfigName)??"";
                         //获取任务
                         var intf = InterfaceAnalysis.INTFs.Where(a => a.Name == "获取单条队列任务").FirstOrDefault();
                             var taskResp = JsonUtils.FromJSON<TaskDataResponse>(NetUtils.GetHttpResponse(string.Format(intf.Url, id)));
