@@ -100,10 +100,10 @@ namespace Terminal.Service
                 }
                 if (ipcData.sFunc == "上传患者基础数据")
                 {
-                    var ssD = JsonUtils.FromJSON<List<BasicData>>(ipcData.jsonData);
+                    var basicDataList = JsonUtils.FromJSON<List<BasicData>>(ipcData.jsonData);
                     //发送给tcplistener
                     TTcpManager.Instance.Send(ipcData.sFunc, ipcData.jsonData);
-                    Console.WriteLine(string.Format("捕获到{0}条基础数据上发.", ssD.Count));
+                    Console.WriteLine(string.Format("捕获到{0}条基础数据上发.", basicDataList.Count));
                     SpyStore.Instance.IpcObjs[key].lastTaskTime = DateTime.Now;
 
                     //发起web调用
