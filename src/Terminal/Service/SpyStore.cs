@@ -74,10 +74,7 @@ namespace Terminal.Service
                 var p = ConfigManager.Read(SpyInfo_ConfigName);
                 p = Path.Combine(MachineUtils.CurrentFolder, p);
                 if (!File.Exists(p))
-                {
-                    var fi = File.Create(p);
-                    fi.Close();
-                }
+                    File.Create(p).Close();
                 var all = FileUtils.ReadTxTContent(p);
 
                 if (string.IsNullOrWhiteSpace(all))
